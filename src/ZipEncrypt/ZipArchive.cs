@@ -141,7 +141,7 @@ namespace ZipEncrypt
 
                 foreach (string dir in Srtings)
                 {
-                    if (dir.Contains(directoryName))
+                    if (ConvertBackSlashesToForwardSlashes(dir).Contains(directoryName))
                     {
                         return true;
                     }
