@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 
 using Microsoft.Win32; //for the registry
-using IWshRuntimeLibrary;
 
 namespace AutomaticUSBBackup
 {

@@ -221,8 +221,10 @@ namespace AutomaticUSBBackup {
 			// current is assigned before the fields are filled because Log, called right after
 			// this method, reads current's flags.
 			current = config;
-			config.DirToBackupTo = @"c:\BackupUSBArchive";
+			config.DirToBackupTo = @"c:\BackupUSBArchive\";
 			config.installedProgramPath = Settings.DataPath();
+			config.currentProgramPath = config.installedProgramPath;
+			config.RecycleSizeMB = _DEFAULT_RECYCLE_SIZE_MB;
 
 			config.ItemsToBackup = new List<String>();
 			config.backupType = BackupType.Incremental;
