@@ -135,14 +135,25 @@ namespace AutomaticUSBBackup
             }
         }
 
+        /// <summary>
+        /// The password from its stored form. A text that is not in that form, such as a password
+        /// written into the config file by hand, is taken as it is.
+        /// </summary>
         public static string Decrypt(string stored)
         {
             if (stored.Length == 0)
                 return "";
-            using (SymmetricAlgorithm crypto = Crypto())
+            try
             {
-                byte[] cipher = Convert.FromBase64String(stored);
-                return Encoding.UTF8.GetString(crypto.CreateDecryptor().TransformFinalBlock(cipher, 0, cipher.Length));
+                using (SymmetricAlgorithm crypto = Crypto())
+                {
+                    byte[] cipher = Convert.FromBase64String(stored);
+                    return Encoding.UTF8.GetString(crypto.CreateDecryptor().TransformFinalBlock(cipher, 0, cipher.Length));
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is CryptographicException)
+            {
+                return stored;
             }
         }
 

@@ -29,6 +29,9 @@ namespace AutomaticUSBBackup
         private FlowLayoutPanel panelButtons = new FlowLayoutPanel();
         private Button buttonStop;
         private FileBrowser fileBrowser;
+        private System.Windows.Forms.Timer timerAutoRun = new System.Windows.Forms.Timer { Interval = 1000 };
+        private int secondsBeforeStart;
+        private bool isAutoRun;
 
         public FormMain()
         {
@@ -44,11 +47,23 @@ namespace AutomaticUSBBackup
             treeViewArchive.CheckBoxes = true;
             split.Panel1.Controls.Add(treeViewFileBrowser);
             split.Panel2.Controls.Add(treeViewArchive);
-            AddButton("Backup", (sender, e) => Run(ActionType.Backup));
-            AddButton("Sync", (sender, e) => Run(ActionType.Sync));
-            AddButton("Restore", (sender, e) => Run(ActionType.Restore));
-            AddButton("Restore selected", (sender, e) => RestoreSelected());
-            buttonStop = AddButton("Stop", (sender, e) => backupSet.RequestStop());
+            AddButton(panelButtons, "Backup", (sender, e) => Run(ActionType.Backup));
+            AddButton(panelButtons, "Sync", (sender, e) => Run(ActionType.Sync));
+            AddButton(panelButtons, "Restore", (sender, e) => Run(ActionType.Restore));
+            AddButton(panelButtons, "Restore selected", (sender, e) => RestoreSelected());
+            buttonStop = AddButton(panelButtons, "Stop", (sender, e) => Stop());
+            AddButton(panelButtons, "Delete archive", (sender, e) =>
+            {
+                if (MessageBox.Show("Delete the whole archive " + Settings.current.DirToBackupTo + "?", Resources.Question, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                    DeleteArchive();
+            });
+            AddButton(panelButtons, "Wizard", (sender, e) =>
+            {
+                using (WizardForm wizard = new WizardForm())
+                    wizard.ShowDialog(this);
+                LoadTrees();
+                fileBrowser.RunEstimates();
+            });
             panelButtons.AutoSize = true;
             panelButtons.Dock = DockStyle.Bottom;
             foreach (Label label in new[] { labelArchiveStats, labelSafetyPrecaution, labelStatusAdvanced, labelStatus })
@@ -59,22 +74,53 @@ namespace AutomaticUSBBackup
             Controls.AddRange(new Control[] { split, panelButtons, labelArchiveStats, labelSafetyPrecaution, labelStatusAdvanced, labelStatus, progressBar, listBoxReport });
 
             SetArchivePath(ActionType.Backup);
-            fileBrowser.Fill(Settings.current.ItemsToBackup);
-            FillArchiveTree();
+            LoadTrees();
             FormClosing += (sender, e) => Settings.SaveDefaultConfig();
+            timerAutoRun.Tick += (sender, e) => CountDown();
         }
 
+        /// <summary>
+        /// Estimates the set, and starts the count down to the automatic run of actionType.
+        /// </summary>
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
             CalculateSizeFirstTime();
+            if (Settings.current.doAutoRunThisSession && !Settings.current.disableRunOnInsert && Settings.current.actionType != ActionType.Prompt)
+            {
+                secondsBeforeStart = Settings.current.secondsBeforeStart;
+                CountDown();
+                timerAutoRun.Start();
+            }
         }
 
-        private Button AddButton(string text, EventHandler click)
+        /// <summary>
+        /// Runs once the seconds are over and the estimates have ended.
+        /// </summary>
+        private void CountDown()
+        {
+            if (secondsBeforeStart > 0)
+                labelStatus.Text = string.Format("{0} in {1} s", BackupSet.GetActionName(Settings.current.actionType), secondsBeforeStart--);
+            else if (!backupSet.backgroundWorkerAddFiles.IsBusy)
+            {
+                timerAutoRun.Stop();
+                isAutoRun = true;
+                Run(Settings.current.actionType);
+            }
+        }
+
+        private void Stop()
+        {
+            timerAutoRun.Stop();
+            labelStatus.Text = Resources.UserStopOperation;
+            backupSet.RequestStop();
+        }
+
+        internal static Button AddButton(Control panel, string text, EventHandler click)
         {
             Button button = new Button { Text = text, AutoSize = true };
             button.Click += click;
-            panelButtons.Controls.Add(button);
+            panel.Controls.Add(button);
             return button;
         }
 
@@ -95,6 +141,12 @@ namespace AutomaticUSBBackup
         {
             if (Settings.current.backupLocationType == BackupLocationType.BackupLocalToUSBDrive)
                 Settings.current.DirToBackupTo = Settings.AppDrive() + (action == ActionType.Sync ? Settings._SYNCBACKUPARCHIVE_SUBDIR : Settings._BACKUPARCHIVE_SUBDIR);
+        }
+
+        private void LoadTrees()
+        {
+            fileBrowser.Fill(Settings.current.ItemsToBackup);
+            FillArchiveTree();
         }
 
         /// <summary>
@@ -121,6 +173,12 @@ namespace AutomaticUSBBackup
             }
             treeViewArchive.Nodes.Clear();
             treeViewArchive.Nodes.Add(rootNode);
+        }
+
+        internal void DeleteArchive()
+        {
+            new Archive(Settings.current.DirToBackupTo, Settings.current.compressArchive, FileUtils.Decrypt(Settings.current.password)).DeleteArchive();
+            FillArchiveTree();
         }
 
         private void Run(ActionType action)
@@ -204,7 +262,8 @@ namespace AutomaticUSBBackup
 
         /// <summary>
         /// Ends an action: the buttons come back, an error message is shown in the status and the
-        /// report, and the settings and the archive tree are brought up to date.
+        /// report, and the settings and the archive tree are brought up to date. After the
+        /// automatic run, afterActionType says whether the window closes.
         /// </summary>
         public void ThreadDone()
         {
@@ -218,6 +277,23 @@ namespace AutomaticUSBBackup
             Settings.SaveDefaultConfig();
             FillArchiveTree();
             CalculateSizeFirstTime();
+            if (isAutoRun)
+            {
+                isAutoRun = false;
+                switch (Settings.current.afterActionType)
+                {
+                    case AfterActionType.Close:
+                        Close();
+                        break;
+                    case AfterActionType.Prompt:
+                        if (MessageBox.Show("Close " + Text + "?", Resources.Question, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                            Close();
+                        break;
+                    case AfterActionType.Realtime:
+                        backupSet._isRealtime = true;
+                        break;
+                }
+            }
         }
         #endregion
     }

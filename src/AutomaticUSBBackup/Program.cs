@@ -10,6 +10,8 @@ namespace AutomaticUSBBackup
         {
             Start(args);
             Application.EnableVisualStyles();
+            if (!Settings.current.wizardDone)
+                new WizardForm().ShowDialog();
             Application.Run(new FormMain());
         }
 
@@ -24,7 +26,6 @@ namespace AutomaticUSBBackup
             Settings.LoadDefaultConfig();
             Settings.current.currentUSBDrivePath = Settings.AppDrive();
             Settings.current.DirRecycle = Settings.DataPath() + Settings._RECYCLE_SUBDIR;
-            Settings.current.doAutoRunThisSession = true;
             Settings.SaveDefaultConfig();
         }
     }

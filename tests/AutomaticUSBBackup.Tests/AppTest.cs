@@ -30,10 +30,15 @@ namespace AutomaticUSBBackup.Tests
         /// </summary>
         protected FormMain Open()
         {
-            FormMain form = new FormMain();
+            FormMain form = Show(new FormMain());
+            WaitForEstimates(form.backupSet);
+            return form;
+        }
+
+        protected T Show<T>(T form) where T : Form
+        {
             _forms.Add(form);
             form.Show();
-            WaitForEstimates(form.backupSet);
             return form;
         }
 

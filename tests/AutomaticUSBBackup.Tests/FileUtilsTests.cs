@@ -46,6 +46,7 @@ namespace AutomaticUSBBackup.Tests
             Assert.Equal("secret", FileUtils.Decrypt(stored));
             Assert.Equal("", FileUtils.Encrypt(""));
             Assert.Equal("", FileUtils.Decrypt(""));
+            Assert.Equal("pw", FileUtils.Decrypt("pw"));
         }
 
         [Fact]

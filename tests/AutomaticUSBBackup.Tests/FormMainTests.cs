@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -10,22 +11,25 @@ namespace AutomaticUSBBackup.Tests
     public class FormMainTests : AppTest
     {
         [Fact]
-        public void StartWritesANewConfigAndOpensTheTrialWindow()
+        public void StartWritesANewConfigAndOpensTheWizardThenTheTrialWindow()
         {
             Directory.Delete(@"E:\BackupUSBConfig", true);
-            string title = null;
+            List<string> shown = new List<string>();
             Timer close = new Timer { Interval = 200 };
             close.Tick += (sender, e) =>
             {
-                close.Stop();
-                title = Application.OpenForms[0].Text;
-                Application.OpenForms[0].Close();
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    shown.Add(form.GetType().Name + ": " + form.Text);
+                    form.Close();
+                }
             };
             close.Start();
 
             typeof(FormMain).Assembly.EntryPoint.Invoke(null, new object[] { new[] { @"E:\" } });
 
-            Assert.Equal("Automatic USB Backup - Free Trial 4.0", title);
+            close.Stop();
+            Assert.Equal(new[] { "WizardForm: Automatic USB Backup & Synchronize - Wizard", "FormMain: Automatic USB Backup - Free Trial 4.0" }, shown);
             Assert.True(File.Exists(@"E:\BackupUSBConfig\config-" + Environment.MachineName + ".xml"));
             Assert.Contains("Created a new configuration.", File.ReadAllText(@"E:\BackupUSBConfig\logfile.txt"));
             Assert.Equal(@"E:\BackupUSBArchive\", Settings.current.DirToBackupTo);
