@@ -273,14 +273,21 @@ namespace AutomaticUSBBackup.Tests
             Assert.True(Directory.Exists(Settings.current.DirRecycle + "newer"));
         }
 
+        /// <summary>
+        /// Opens the window with a backup of C:\Docs\ due one second after the start.
+        /// </summary>
+        private FormMain OpenForAutomaticBackup(AfterActionType afterAction)
+        {
+            Settings.current.actionType = ActionType.Backup;
+            Settings.current.afterActionType = afterAction;
+            Settings.current.secondsBeforeStart = 1;
+            return OpenWith(@"C:\Docs\");
+        }
+
         [Fact]
         public void AutomaticRunCountsDownBacksUpAndCloses()
         {
-            Settings.current.actionType = ActionType.Backup;
-            Settings.current.afterActionType = AfterActionType.Close;
-            Settings.current.secondsBeforeStart = 1;
-
-            FormMain form = OpenWith(@"C:\Docs\");
+            FormMain form = OpenForAutomaticBackup(AfterActionType.Close);
 
             Assert.Contains(All<Label>(form), l => l.Text == "Backup in 1 s");
             PumpUntil(() => form.IsDisposed);
@@ -291,17 +298,14 @@ namespace AutomaticUSBBackup.Tests
         [Fact]
         public void StopCancelsTheCountDownAndRealtimeStaysOpen()
         {
-            Settings.current.actionType = ActionType.Backup;
-            Settings.current.afterActionType = AfterActionType.Realtime;
-            Settings.current.secondsBeforeStart = 1;
-            FormMain form = OpenWith(@"C:\Docs\");
+            FormMain form = OpenForAutomaticBackup(AfterActionType.Realtime);
 
             All<Button>(form).First(b => b.Text == "Stop").PerformClick();
             DateTime end = DateTime.Now.AddSeconds(2);
             PumpUntil(() => DateTime.Now > end);
 
             Assert.False(Directory.Exists(@"E:\BackupUSBArchive\C"));
-            form = OpenWith(@"C:\Docs\");
+            form = OpenForAutomaticBackup(AfterActionType.Realtime);
             PumpUntil(() => form.backupSet._isRealtime);
             Assert.False(form.IsDisposed);
             Assert.True(File.Exists(Archive + "a.txt"));

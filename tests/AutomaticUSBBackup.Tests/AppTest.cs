@@ -35,8 +35,18 @@ namespace AutomaticUSBBackup.Tests
             return form;
         }
 
+        /// <summary>
+        /// Gives the test thread the Windows Forms synchronization context in place of xunit's, so
+        /// that a BackgroundWorker reports back on this thread, as in the program.
+        /// </summary>
+        protected static void UseFormsContext()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        }
+
         protected T Show<T>(T form) where T : Form
         {
+            UseFormsContext();
             _forms.Add(form);
             form.Show();
             return form;
@@ -104,6 +114,10 @@ namespace AutomaticUSBBackup.Tests
         {
             foreach (Form form in _forms)
                 form.Dispose();
+            // Mono's drawing library is not thread-safe: finalizing the window's drawing objects
+            // now keeps the finalizer thread from freeing them while a later test draws.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             Settings.listBoxReport = null;
             base.Dispose();
         }

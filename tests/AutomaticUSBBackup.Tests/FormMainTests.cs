@@ -25,6 +25,7 @@ namespace AutomaticUSBBackup.Tests
                 }
             };
             close.Start();
+            UseFormsContext();
 
             typeof(FormMain).Assembly.EntryPoint.Invoke(null, new object[] { new[] { @"E:\" } });
 
