@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
+using ZipEncrypt;
 
 namespace AutomaticUSBBackup.Tests
 {
@@ -147,10 +147,10 @@ namespace AutomaticUSBBackup.Tests
 
             string zip = @"E:\BackupUSBArchive\archive.zip";
             Assert.Equal(new[] { zip }, Directory.GetFileSystemEntries(@"E:\BackupUSBArchive").Select(p => p.Replace('/', '\\')));
-            Assert.Contains("C/Docs/Sub/b.txt", new ZipEncrypt.ZipArchive(zip, "pw").GetFiles("", SearchOption.AllDirectories));
-            new ZipEncrypt.ZipArchive(zip, "pw").Extract("C/Docs/a.txt", "a.txt", false);
+            Assert.Contains("C/Docs/Sub/b.txt", new ZipArchive(zip, "pw").GetFiles("", SearchOption.AllDirectories));
+            new ZipArchive(zip, "pw").Extract("C/Docs/a.txt", "a.txt", false);
             Assert.Equal("new", File.ReadAllText("a.txt"));
-            Assert.ThrowsAny<Exception>(() => new ZipEncrypt.ZipArchive(zip, "wrong").Extract("C/Docs/a.txt", "b.txt", false));
+            Assert.ThrowsAny<Exception>(() => new ZipArchive(zip, "wrong").Extract("C/Docs/a.txt", "b.txt", false));
             Assert.Equal(zip, FileUtils.FullPathUsingName((ThreeStateTreeNode)ArchiveTree(form).Nodes[0]) + "archive.zip");
         }
 
@@ -316,12 +316,12 @@ namespace AutomaticUSBBackup.Tests
         {
             FormMain form = OpenWith(@"C:\Docs\");
             Click(form, "Backup");
-            Assert.Equal(1, ArchiveTree(form).Nodes[0].Nodes.Count);
+            Assert.Single(ArchiveTree(form).Nodes[0].Nodes);
 
             form.DeleteArchive();
 
             Assert.Empty(Directory.GetFileSystemEntries(@"E:\BackupUSBArchive"));
-            Assert.Equal(0, ArchiveTree(form).Nodes[0].Nodes.Count);
+            Assert.Empty(ArchiveTree(form).Nodes[0].Nodes);
         }
 
         [Fact]
