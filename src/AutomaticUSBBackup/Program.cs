@@ -11,7 +11,10 @@ namespace AutomaticUSBBackup
             Start(args);
             Application.EnableVisualStyles();
             if (!Settings.current.wizardDone)
-                new WizardForm().ShowDialog();
+            {
+                using (WizardForm wizard = new WizardForm())
+                    wizard.ShowDialog();
+            }
             Application.Run(new FormMain());
         }
 
