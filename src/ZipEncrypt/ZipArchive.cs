@@ -141,7 +141,7 @@ namespace ZipEncrypt
 
                 foreach (string dir in Srtings)
                 {
-                    if (ConvertBackSlashesToForwardSlashes(dir).Contains(directoryName))
+                    if (ConvertBackSlashesToForwardSlashes(dir).StartsWith(directoryName))
                     {
                         return true;
                     }
@@ -219,7 +219,7 @@ namespace ZipEncrypt
             {
 
                 // This check runs before BeginUpdate, so throwing leaves no update pending.
-                if ((Zip.FindEntry(destinationDirectoryInZip + final_filename, false) != -1) && (!overWrite))
+                if ((Zip.FindEntry(ConvertBackSlashesToForwardSlashes(destinationDirectoryInZip + final_filename), false) != -1) && (!overWrite))
                     throw new Exception("File already exists but you did not specify overwrite!");
 
 
@@ -229,7 +229,7 @@ namespace ZipEncrypt
                 // name.
                 Zip.NameTransform = new ZipNameTransform(destinationDirectoryInZip);
 
-                if (Zip.FindEntry(destinationDirectoryInZip + final_filename, false) != -1)
+                if (Zip.FindEntry(ConvertBackSlashesToForwardSlashes(destinationDirectoryInZip + final_filename), false) != -1)
                 {
                     Zip.Delete(final_filename);
                 }
@@ -261,7 +261,7 @@ namespace ZipEncrypt
             {
 
                 // If an entry with this name already exists, nothing is added.
-                if (Zip.FindEntry(pathOfDirToAdd, false) != -1)
+                if (Zip.FindEntry(ConvertBackSlashesToForwardSlashes(pathOfDirToAdd), false) != -1)
                     return;
 
                 Zip.BeginUpdate();
@@ -289,8 +289,8 @@ namespace ZipEncrypt
 
 
         /// <summary>
-        /// pathFileToDelete must match the stored entry name exactly. It is split so the transform
-        /// maps the bare name back to the same folder for Delete.
+        /// pathFileToDelete names the stored entry, with backslashes or forward slashes. It is split
+        /// so the transform maps the bare name back to the same folder for Delete.
         /// </summary>
         public void RemoveFile(string pathFileToDelete)
         {
@@ -299,7 +299,7 @@ namespace ZipEncrypt
 
             using (ZipFileEnhanced Zip = new ZipFileEnhanced(_fileName, _password))
             {
-                if (Zip.FindEntry(pathFileToDelete, false) == -1)
+                if (Zip.FindEntry(ConvertBackSlashesToForwardSlashes(pathFileToDelete), false) == -1)
                     throw new Exception("Trying to remove a file that doesn't exist in archive!");
 
                 Zip.BeginUpdate();

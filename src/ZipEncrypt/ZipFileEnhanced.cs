@@ -259,7 +259,8 @@ namespace ZipEncrypt
 
     /// <summary>
     /// Maps names during an update: a file keeps only its bare name, placed under the given
-    /// directory. Example: "docs\\" with "C:\\x\\a.txt" gives "docs\\a.txt".
+    /// directory, with the forward slashes that entries store. Example: "docs\\" with
+    /// "C:\\x\\a.txt" gives "docs/a.txt".
     /// </summary>
     internal class ZipNameTransform : INameTransform
     {
@@ -275,7 +276,7 @@ namespace ZipEncrypt
 
         public string TransformFile(string name)
         {
-            return _directoryToRestoreInZip + Path.GetFileName(name);
+            return (_directoryToRestoreInZip + Path.GetFileName(name)).Replace("\\", "/");
         }
 
         public string TransformDirectory(string name)

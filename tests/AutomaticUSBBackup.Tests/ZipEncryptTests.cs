@@ -32,8 +32,9 @@ namespace AutomaticUSBBackup.Tests
             zip.AddFile("a.txt", "", false);
             zip.AddFile("a.txt", @"sub\", false);
 
-            Assert.Equal(new[] { "a.txt", @"sub\a.txt" }, EntryNames("archive.zip"));
+            Assert.Equal(new[] { "a.txt", "sub/a.txt" }, EntryNames("archive.zip"));
             Assert.True(zip.FileExists("a.txt"));
+            Assert.True(zip.FileExists(@"sub\a.txt"));
             Assert.Throws<Exception>(() => zip.AddFile("a.txt", @"sub\", false));
             Assert.Throws<Exception>(() => zip.AddFile("a.txt", "sub", true));
             File.WriteAllText("a.txt", "two");
@@ -49,7 +50,7 @@ namespace AutomaticUSBBackup.Tests
 
             zip.AddDirectory(@"dir\");
 
-            Assert.Equal(new[] { @"dir\_empty_directory_marker" }, EntryNames("archive.zip"));
+            Assert.Equal(new[] { "dir/_empty_directory_marker" }, EntryNames("archive.zip"));
             Assert.Throws<Exception>(() => zip.AddDirectory("dir"));
         }
 
@@ -70,6 +71,7 @@ namespace AutomaticUSBBackup.Tests
             Assert.False(zip.FileExists("b.txt"));
             Assert.True(zip.DirectoryExists(@"sub\"));
             Assert.False(zip.DirectoryExists("sub"));
+            Assert.False(zip.DirectoryExists(@"ub\"));
             Assert.Equal(3, zip.FileLength(@"sub\b.txt"));
             Assert.Throws<Exception>(() => zip.FileLength("none.txt"));
             Assert.InRange((zip.GetDate(@"sub\b.txt") - written).TotalSeconds, -2, 2);
@@ -80,6 +82,8 @@ namespace AutomaticUSBBackup.Tests
             Assert.Equal("bee", File.ReadAllText(@"out\b.txt"));
             Assert.Throws<Exception>(() => zip.Extract(@"sub\b.txt", @"out\b.txt", false));
             Assert.Throws<Exception>(() => zip.Extract("none.txt", "none.txt", true));
+            Assert.Throws<Exception>(() => zip.AddFile(@"src\sub\b.txt", @"sub\", false));
+            Assert.Equal(new[] { "file.txt", "sub/b.txt" }, EntryNames("fast.zip"));
         }
 
         [Fact]
