@@ -327,6 +327,10 @@ namespace AutomaticUSBBackup
 
         public void Sync()
         {
+            // compressArchive is switched off while the run works on the extracted folder. The
+            // real setting is kept here to decide on re-zipping, and is written back however the
+            // run ends.
+            bool doZip = Settings.current.compressArchive; //cache
             try
             {
                 // Sync is refused in time-stamped mode, because formArchivePath gives a new folder
@@ -360,10 +364,6 @@ namespace AutomaticUSBBackup
 
                 //consolidate in temp path before moving to zip (last storage)
                 string compressCopyTo = ArchivePath;
-                // compressArchive is switched off while the run works on the extracted folder. The
-                // real setting is kept here to decide on re-zipping and is written back at the
-                // end.
-                bool doZip = Settings.current.compressArchive; //cache
 
                 if (Settings.current.compressArchive == true)
                 {
@@ -513,6 +513,7 @@ namespace AutomaticUSBBackup
                         // A missing item ends the whole sync at this point. The archive-to-local
                         // pass, the re-zip and recycle trimming do not run.
                         _MainForm.errorMessage = string.Format(Properties.Resources.ItemIsNotExist, localItem);
+                        Settings.current.compressArchive = doZip;
                         _MainForm.Invoke(new ThreadDone(_MainForm.ThreadDone));
                         _MainForm._firstTimeCalculateSize = true;
                         return;
@@ -640,6 +641,7 @@ namespace AutomaticUSBBackup
                             if (_shouldStop == true)
                             {
                                 ResizeRecycleDir();
+                                Settings.current.compressArchive = doZip;
                                 _MainForm.Invoke(new ThreadDone(_MainForm.ThreadDone));
                                 return;
                             }
@@ -762,6 +764,7 @@ namespace AutomaticUSBBackup
                         if (_shouldStop == true)
                         {
                             ResizeRecycleDir();
+                            Settings.current.compressArchive = doZip;
                             _MainForm.Invoke(new ThreadDone(_MainForm.ThreadDone));
                             return;
                         }
@@ -872,6 +875,7 @@ namespace AutomaticUSBBackup
                 _MainForm.hasError = ErrorType.Error;
                 _MainForm.errorMessage = ex.Message;
             }
+            Settings.current.compressArchive = doZip;
             _MainForm.Invoke(new ThreadDone(_MainForm.ThreadDone));
 
         }
@@ -883,6 +887,7 @@ namespace AutomaticUSBBackup
         /// </summary>
         public void Backup()
         {
+            bool doZip = Settings.current.compressArchive; //cache
             try
             {
                 string ArchivePath = formArchivePath();
@@ -909,7 +914,6 @@ namespace AutomaticUSBBackup
 
                 //consolidate in temp path before moving to zip (last storage)
                 string compressCopyTo = ArchivePath;
-                bool doZip = Settings.current.compressArchive; //cache
 
                 if (Settings.current.compressArchive == true)
                 {
@@ -1145,6 +1149,7 @@ namespace AutomaticUSBBackup
                             if (_shouldStop == true)
                             {
                                 ResizeRecycleDir();
+                                Settings.current.compressArchive = doZip;
                                 _MainForm.Invoke(new ThreadDone(_MainForm.ThreadDone));
                                 return;
                             }
@@ -1178,6 +1183,7 @@ namespace AutomaticUSBBackup
                         if (_shouldStop == true)
                         {
                             ResizeRecycleDir();
+                            Settings.current.compressArchive = doZip;
                             _MainForm.Invoke(new ThreadDone(_MainForm.ThreadDone));
                             return;
                         }
@@ -1266,6 +1272,7 @@ namespace AutomaticUSBBackup
                 _MainForm.hasError = ErrorType.Error;
                 _MainForm.errorMessage = ex.Message;
             }
+            Settings.current.compressArchive = doZip;
             _MainForm.Invoke(new ThreadDone(_MainForm.ThreadDone));
         }
 
@@ -1275,6 +1282,7 @@ namespace AutomaticUSBBackup
         /// </summary>
         public void Restore()
         {
+            bool wasZipped = Settings.current.compressArchive;
             try
             {
                 // Refused in time-stamped mode, because formArchivePath would point at a new,
@@ -1294,7 +1302,6 @@ namespace AutomaticUSBBackup
                 //compress considerations
                 // original: doZip determines if to compress and transform archivePath to a temporary directory
                 // to store files then if doZip is true, compress tempDir to archivePath
-                bool wasZipped = Settings.current.compressArchive;
                 // Restore only reads from the archive, so the extracted copy is deleted at the end
                 // rather than zipped again.
                 string tempPath = Path.GetTempPath();
@@ -1367,6 +1374,7 @@ namespace AutomaticUSBBackup
                     // trim.
                     if (_shouldStop == true)
                     {
+                        Settings.current.compressArchive = wasZipped;
                         _MainForm.Invoke(new ThreadDone(_MainForm.ThreadDone));
                         return;
                     }
@@ -1403,6 +1411,7 @@ namespace AutomaticUSBBackup
                         if (_shouldStop == true)
                         {
                             ResizeRecycleDir();
+                            Settings.current.compressArchive = wasZipped;
                             _MainForm.Invoke(new ThreadDone(_MainForm.ThreadDone));
                             return;
                         }
@@ -1465,6 +1474,7 @@ namespace AutomaticUSBBackup
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex.Message;
             }
+            Settings.current.compressArchive = wasZipped;
             _MainForm.Invoke(new ThreadDone(_MainForm.ThreadDone));
         }
 

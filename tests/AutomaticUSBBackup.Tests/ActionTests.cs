@@ -188,9 +188,10 @@ namespace AutomaticUSBBackup.Tests
         }
 
         [Fact]
-        public void SyncEndsAtAMissingItemWithItsMessage()
+        public void SyncEndsAtAMissingItemWithItsMessageAndKeepsTheZipSetting()
         {
             Write(@"C:\Other.txt", "o");
+            Settings.current.compressArchive = true;
             FormMain form = OpenWith(@"C:\Docs\");
             Directory.Delete(@"C:\Docs", true);
 
@@ -198,6 +199,7 @@ namespace AutomaticUSBBackup.Tests
 
             Assert.Contains(All<Label>(form), l => l.Text.StartsWith(@"Warning: C:\Docs\ does not exist."));
             Assert.False(Directory.Exists(@"E:\SyncUSBArchive\C"));
+            Assert.True(Settings.current.compressArchive);
         }
 
         [Theory]
@@ -241,20 +243,26 @@ namespace AutomaticUSBBackup.Tests
             Assert.False(File.Exists(@"C:\Docs\c.txt"));
         }
 
-        [Fact]
-        public void StopEndsABackupAfterTheCurrentFile()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void StopEndsABackupAfterTheCurrentFile(bool compressed)
         {
             for (int i = 0; i < 100; i++)
                 Write(@"C:\Docs\Many\" + i + ".txt", "x");
+            Settings.current.compressArchive = compressed;
             FormMain form = OpenWith(@"C:\Docs\");
             Button backup = All<Button>(form).First(b => b.Text == "Backup");
+            // A zipped archive is worked on in the extracted temp folder until the re-zip.
+            string many = (compressed ? Path.GetTempPath() + @"\usb_bak\C\Docs\" : Archive) + "Many";
 
             backup.PerformClick();
-            PumpUntil(() => Directory.Exists(Archive + "Many") && Directory.GetFiles(Archive + "Many").Length > 0);
+            PumpUntil(() => Directory.Exists(many) && Directory.GetFiles(many).Length > 0);
             All<Button>(form).First(b => b.Text == "Stop").PerformClick();
             PumpUntil(() => backup.Enabled);
 
-            Assert.InRange(Directory.GetFiles(Archive + "Many").Length, 1, 99);
+            Assert.InRange(Directory.GetFiles(many).Length, 1, 99);
+            Assert.Equal(compressed, Settings.current.compressArchive);
         }
 
         [Fact]
