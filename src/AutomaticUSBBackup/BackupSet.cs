@@ -1767,8 +1767,9 @@ namespace AutomaticUSBBackup
             // copy plus the original. It is cleared once the original is gone.
             _MainForm.Invoke(new SetSafetyPrecaution(_MainForm.SetSafetyPrecaution), fileToCopy);
             // Overwrite is false, so a file recycled twice under the same path in one run keeps
-            // its first copy, and FileCopy logs the failure instead of throwing.
-            FileCopy(fileToCopy, destRecycleFile, false);
+            // its first copy. FileCopy logs a failure instead of throwing, and the file is then
+            // kept.
+            bool saved = FileCopy(fileToCopy, destRecycleFile, false);
 
             // The recycle folder is trimmed right after the copy. The current run's folder is the
             // newest, so older runs go first.
@@ -1777,8 +1778,11 @@ namespace AutomaticUSBBackup
             {
                 // Attributes are reset first, because read-only files cannot be deleted. A failed
                 // delete is only logged, and the operation carries on.
-                LongPathFile.SetAttributes(fileToCopy, FileAttributes.Normal);
-                LongPathFile.Delete(fileToCopy);
+                if (saved)
+                {
+                    LongPathFile.SetAttributes(fileToCopy, FileAttributes.Normal);
+                    LongPathFile.Delete(fileToCopy);
+                }
             }
             catch (Exception e)
             {
@@ -1827,14 +1831,16 @@ namespace AutomaticUSBBackup
             string destRecycleFile = destRecycleDir + splitSource[n];
 
             // The copy out of the archive, and the trim that follows it, happen only while
-            // deleted-file protection is on. The delete below happens either way.
+            // deleted-file protection is on. The delete below happens without it, or once the
+            // copy is saved.
+            bool saved = true;
             if (Settings.current.disableDeletedFileProtection == false)
             {
 
                 LongPathDirectory.CreateDirectory(destRecycleDir);
                 _MainForm.Invoke(new SetSafetyPrecaution(_MainForm.SetSafetyPrecaution), fileToCopy);
 
-                backupArchive.CopyFileOutOf(fileToCopy, destRecycleFile, false);
+                saved = backupArchive.CopyFileOutOf(fileToCopy, destRecycleFile, false);
 
                 ResizeRecycleDir();
             }
@@ -1842,7 +1848,10 @@ namespace AutomaticUSBBackup
             {
                 // A failed archive delete is logged without the error flag and does not stop the
                 // run.
-                backupArchive.Delete(fileToCopy);
+                if (saved)
+                {
+                    backupArchive.Delete(fileToCopy);
+                }
             }
             catch (Exception e)
             {

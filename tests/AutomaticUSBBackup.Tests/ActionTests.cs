@@ -266,6 +266,26 @@ namespace AutomaticUSBBackup.Tests
         }
 
         [Fact]
+        public void AFileWhoseCopyCannotBeSavedInTheDeletedFilesFolderIsKept()
+        {
+            FormMain form = OpenWith(@"C:\Docs\");
+            Click(form, "Backup");
+            Write(Archive + "gone.txt", "gone");
+            Settings.current.backupType = BackupType.Mirror;
+
+            // Held open by another program that shares it with no one: no copy can be made, while
+            // Mono still lets it be deleted.
+            using (new FileStream(Archive + "gone.txt", FileMode.Open, FileAccess.Read, FileShare.None))
+                Click(form, "Backup");
+            File.WriteAllText(@"C:\Docs\a.txt", "changed");
+            using (new FileStream(@"C:\Docs\a.txt", FileMode.Open, FileAccess.Read, FileShare.None))
+                Click(form, "Restore");
+
+            Assert.Equal("changed", File.ReadAllText(@"C:\Docs\a.txt"));
+            Assert.Equal("gone", File.ReadAllText(Archive + "gone.txt"));
+        }
+
+        [Fact]
         public void RecycleFolderIsTrimmedOldestRunFirst()
         {
             Write(Settings.current.DirRecycle + @"old\f", new string('x', 1500000));
