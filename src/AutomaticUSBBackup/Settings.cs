@@ -262,9 +262,10 @@ namespace AutomaticUSBBackup {
 			{
 				try 
 				{
-					FileStream fs = new FileStream(filename,FileMode.Open);
-					current = (Settings)serializer.Deserialize(fs);
-					fs.Close();
+					using (FileStream fs = new FileStream(filename,FileMode.Open))
+					{
+						current = (Settings)serializer.Deserialize(fs);
+					}
 					// current has already been replaced here, so Log uses the freshly loaded
 					// flags.
 					Settings.Log(Resources.LoadedConfigFile+filename,false);
@@ -317,13 +318,12 @@ namespace AutomaticUSBBackup {
 			}
 
 			XmlSerializer serializer = new XmlSerializer(typeof(Settings));
-			FileStream fs = new FileStream(fullFileName,FileMode.Create);
-			TextWriter writer = new StreamWriter(fs);
-			serializer.Serialize(writer, settingsToSave);
-			Settings.Log(Resources.SavedConfig+fullFileName,false);
-			
-			writer.Close();
-			fs.Close();
+			using (FileStream fs = new FileStream(fullFileName,FileMode.Create))
+			using (TextWriter writer = new StreamWriter(fs))
+			{
+				serializer.Serialize(writer, settingsToSave);
+				Settings.Log(Resources.SavedConfig+fullFileName,false);
+			}
 		}
 
 		/// <summary>
@@ -344,9 +344,11 @@ namespace AutomaticUSBBackup {
 
 			foreach (string filename in subsidiaryConfigFiles)
 			{
-				FileStream fs = new FileStream(filename,FileMode.Open);
-				Settings config = (Settings)serializer.Deserialize(fs);
-				fs.Close();
+				Settings config;
+				using (FileStream fs = new FileStream(filename,FileMode.Open))
+				{
+					config = (Settings)serializer.Deserialize(fs);
+				}
 				config.lastSyncMachineName = Environment.MachineName;
 
 				Settings.SaveConfig(filename,config);
