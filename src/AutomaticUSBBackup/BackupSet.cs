@@ -1154,7 +1154,7 @@ namespace AutomaticUSBBackup
                                 return;
                             }
 
-                            _progressBytes += (int)LongPathFile.GetFileLength(FileUtils.ConvertNetworkItemToFileSystem(localF));
+                            _progressBytes += LongPathFile.GetFileLength(FileUtils.ConvertNetworkItemToFileSystem(localF));
                             _progressFiles += 1;
                         }
                     }
@@ -1416,7 +1416,7 @@ namespace AutomaticUSBBackup
                             return;
                         }
 
-                        _progressBytes += (int)backupArchive.FileLength(archiveF);
+                        _progressBytes += backupArchive.FileLength(archiveF);
                         _progressFiles += 1;
                     }
                 }
@@ -1471,7 +1471,7 @@ namespace AutomaticUSBBackup
                 FormMain m = _MainForm;
                 Log B = new Log(_MainForm.ThreadsafeLog);
                 m.Invoke(B, ex.ToString(), true);
-                _MainForm.hasError = ErrorType.Warning;
+                _MainForm.hasError = ErrorType.Error;
                 _MainForm.errorMessage = ex.Message;
             }
             Settings.current.compressArchive = wasZipped;
@@ -1512,7 +1512,7 @@ namespace AutomaticUSBBackup
 
                     // Every selected item must start with the archive location and be at least as
                     // long as it, or Substring throws.
-                    string workgroup = FileUtils.GetWorkgroupFromTreeview(itemToRestoreRelative.Substring(0, archiveLocation.Length));
+                    string workgroup = FileUtils.GetWorkgroupFromTreeview(itemToRestoreRelative.Substring(archiveLocation.Length));
 
                     // clone directory structure first
                     List<string> dirSrc = new List<string>();
@@ -1586,7 +1586,7 @@ namespace AutomaticUSBBackup
                                 return;
                             }
 
-                            _progressBytes += (int)backupArchive.FileLength(archiveF);
+                            _progressBytes += backupArchive.FileLength(archiveF);
                             _progressFiles += 1;
                         }
                     }

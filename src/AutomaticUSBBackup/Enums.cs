@@ -53,7 +53,7 @@ namespace AutomaticUSBBackup
 
         RESOURCETYPE_PRINT = 0x00000002,
 
-        RESOURCETYPE_RESERVED = 0x00000003
+        RESOURCETYPE_RESERVED = 0x00000008
     };
 
     public enum ResourceUsage

@@ -47,11 +47,13 @@ namespace AutomaticUSBBackup
         }
 
         /// <summary>
-        /// The workgroup of a path taken from a tree, whose network items have the item form.
+        /// The workgroup of an archive path below the archive folder, as the archive tree gives
+        /// it: "WORKGROUP\server\share\a.txt" gives "WORKGROUP", and a drive's "C\Docs\" gives "".
         /// </summary>
         public static string GetWorkgroupFromTreeview(string path)
         {
-            return GetWorkgroup(path);
+            int slash = path.IndexOf('\\');
+            return slash > 1 ? path.Substring(0, slash) : "";
         }
 
         /// <summary>
