@@ -436,9 +436,7 @@ namespace AutomaticUSBBackup
                         {
                             //possibly to the recycle bin
                             MoveToRecycleFromArchive(backupArchive, archiveF, recycleDir);
-                            FormMain m = _MainForm;
-                            Log B = new Log(_MainForm.ThreadsafeLog);
-                            m.Invoke(B, Properties.Resources.DeletingArchiveFile + archiveF, false);
+                            _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.DeletingArchiveFile + archiveF, false);
                         }
                     }
                     //delete directories in archive, but not local
@@ -468,9 +466,7 @@ namespace AutomaticUSBBackup
                             if (!found && backupArchive.GetFiles(actualArchiveD, System.IO.SearchOption.AllDirectories).Count == 0)
                             {
                                 backupArchive.DeleteDirectory(actualArchiveD);
-                                FormMain m = _MainForm;
-                                Log B = new Log(_MainForm.ThreadsafeLog);
-                                m.Invoke(B, Properties.Resources.DeletingArchiveDirectory + actualArchiveD, false);
+                                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.DeletingArchiveDirectory + actualArchiveD, false);
                             }
                         }
                     }
@@ -527,9 +523,7 @@ namespace AutomaticUSBBackup
                             //create destination directory as it doesn't exist in archive
 
                             backupArchive.CreateDirectory(archiveD);
-                            FormMain m = _MainForm;
-                            Log D = new Log(_MainForm.ThreadsafeLog);
-                            m.Invoke(D, Properties.Resources.CreatingArchiveDirectory + archiveD, false);
+                            _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.CreatingArchiveDirectory + archiveD, false);
                         }
                     }
                     //copy individual files in backup set (fileName) to archive
@@ -541,9 +535,7 @@ namespace AutomaticUSBBackup
                         {
                             if (count > 0)
                             {
-                                FormMain m = (FormMain)_MainForm;
-                                UpdateProgressBar B = new UpdateProgressBar(_MainForm.UpdateProgressBar);
-                                m.Invoke(B, _progressBytes, _progressFiles, count, LongPathFile.GetFullName(localF));
+                                _MainForm.Invoke(new UpdateProgressBar(_MainForm.UpdateProgressBar), _progressBytes, _progressFiles, count, LongPathFile.GetFullName(localF));
                             }
                             if (backupArchive.FileExists(archiveF))
                             {
@@ -557,9 +549,7 @@ namespace AutomaticUSBBackup
                                     //if the times are not identical
                                     if (differentModifiedTimes.TotalSeconds > 2)
                                     {
-                                        FormMain m = _MainForm;
-                                        ActiveFile B = new ActiveFile(_MainForm.ActiveFile);
-                                        m.Invoke(B, localF);
+                                        _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
                                         // The old archive copy goes to the recycle folder before
                                         // it is overwritten, so the replaced version can still be
                                         // recovered.
@@ -568,9 +558,7 @@ namespace AutomaticUSBBackup
                                         {
                                             count++;
                                         }
-                                        FormMain m2 = _MainForm;
-                                        Log B2 = new Log(_MainForm.ThreadsafeLog);
-                                        m2.Invoke(B2, Properties.Resources.CopiedNewerLocaFile + localF, false);
+                                        _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.CopiedNewerLocaFile + localF, false);
 
                                     }
                                 }
@@ -592,16 +580,12 @@ namespace AutomaticUSBBackup
                                         {
                                             case DialogResult.OK:
                                                 MoveToRecycleFromArchive(backupArchive, archiveF, recycleDir);
-                                                FormMain _main = _MainForm;
-                                                ActiveFile activefile = new ActiveFile(_MainForm.ActiveFile);
-                                                _main.Invoke(activefile, localF);
+                                                _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
                                                 if (backupArchive.CopyFileInto(localF, archiveF, true))
                                                 {
                                                     count++;
                                                 }
-                                                FormMain _mainForm = _MainForm;
-                                                Log Log = new Log(_MainForm.ThreadsafeLog);
-                                                _mainForm.Invoke(Log, Properties.Resources.CopiedNewerLocaFile + localF, false);
+                                                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.CopiedNewerLocaFile + localF, false);
                                                 break;
                                         }
                                     }
@@ -609,32 +593,24 @@ namespace AutomaticUSBBackup
                                     if (differentModifiedTimes.TotalMinutes > 20)
                                     {
                                         MoveToRecycleFromArchive(backupArchive, archiveF, recycleDir);
-                                        FormMain _main = _MainForm;
-                                        ActiveFile activefile = new ActiveFile(_MainForm.ActiveFile);
-                                        _main.Invoke(activefile, localF);
+                                        _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
                                         if (backupArchive.CopyFileInto(localF, archiveF, true))
                                         {
                                             count++;
                                         }
-                                        FormMain _mainForm = _MainForm;
-                                        Log Log = new Log(_MainForm.ThreadsafeLog);
-                                        _mainForm.Invoke(Log, Properties.Resources.CopiedNewerLocaFile + localF, false);
+                                        _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.CopiedNewerLocaFile + localF, false);
                                     }
                                 }
                             }
                             else //doesn't exist already
                             {
-                                FormMain B = _MainForm;
-                                ActiveFile A = new ActiveFile(_MainForm.ActiveFile);
-                                B.Invoke(A, localF);
+                                _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
 
                                 if (backupArchive.CopyFileInto(localF, archiveF, true))
                                 {
                                     count++;
                                 }
-                                FormMain m = _MainForm;
-                                Log B2 = new Log(_MainForm.ThreadsafeLog);
-                                m.Invoke(B2, Properties.Resources.CopiedNewerLocaFile + localF, false);
+                                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.CopiedNewerLocaFile + localF, false);
                             }
                             // Stopping is checked after each file. The recycle folder is still
                             // trimmed, but the re-zip step below is skipped.
@@ -660,9 +636,7 @@ namespace AutomaticUSBBackup
                     {
                         if (count != 0)
                         {
-                            FormMain m = _MainForm;
-                            UpdateProgressBar B = new UpdateProgressBar(_MainForm.UpdateProgressBar);
-                            m.Invoke(B, _progressBytes, _progressFiles, count, archiveF);
+                            _MainForm.Invoke(new UpdateProgressBar(_MainForm.UpdateProgressBar), _progressBytes, _progressFiles, count, archiveF);
                         }
                         if (LongPathFile.Exists(localF))
                         {
@@ -676,20 +650,14 @@ namespace AutomaticUSBBackup
                                 if (differentModifiedTimes.TotalSeconds > 2)
                                 {
                                     //compare modified dates and replace with the newer file
-                                    FormMain m = _MainForm;
-                                    ActiveFile B = new ActiveFile(_MainForm.ActiveFile);
-                                    m.Invoke(B, localF);
-                                    FormMain m2 = _MainForm;
-                                    ActiveFile B2 = new ActiveFile(_MainForm.ActiveFile);
-                                    m2.Invoke(B2, localF);
+                                    _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
+                                    _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
                                     MoveToRecycle(localF, recycleDir, workgroup);
                                     if (backupArchive.CopyFileOutOf(archiveF, localF, true))
                                     {
                                         count++;
                                     }
-                                    FormMain m3 = _MainForm;
-                                    Log B3 = new Log(_MainForm.ThreadsafeLog);
-                                    m3.Invoke(B3, Properties.Resources.CopiedANewerArchiveFile + localF, false);
+                                    _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.CopiedANewerArchiveFile + localF, false);
 
 
                                 }
@@ -705,32 +673,24 @@ namespace AutomaticUSBBackup
                                 {
                                     case DialogResult.OK:
 
-                                        FormMain _mainForm = _MainForm;
-                                        ActiveFile _activefile = new ActiveFile(_MainForm.ActiveFile);
-                                        _mainForm.Invoke(_activefile, localF);
+                                        _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
                                         MoveToRecycle(localF, recycleDir, workgroup);
                                         if (backupArchive.CopyFileOutOf(archiveF, localF, true))
                                         {
                                             count++;
                                         }
-                                        FormMain mainForm = _MainForm;
-                                        Log Log = new Log(_MainForm.ThreadsafeLog);
-                                        mainForm.Invoke(Log, Properties.Resources.CopiedANewerArchiveFile + localF, false);
+                                        _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.CopiedANewerArchiveFile + localF, false);
                                         break;
                                 }
                             } else if (differentModifiedTimes.TotalMinutes > 20)
                             {
-                                FormMain m = _MainForm;
-                                ActiveFile B = new ActiveFile(_MainForm.ActiveFile);
-                                m.Invoke(B, localF);
+                                _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
                                 MoveToRecycle(localF, recycleDir, workgroup);
                                 if (backupArchive.CopyFileOutOf(archiveF, localF, true))
                                 {
                                     count++;
                                 }
-                                FormMain m2 = _MainForm;
-                                Log B2 = new Log(_MainForm.ThreadsafeLog);
-                                m2.Invoke(B2, Properties.Resources.CopiedANewerArchiveFile + localF, false);
+                                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.CopiedANewerArchiveFile + localF, false);
                             }
                         }
                         else
@@ -742,22 +702,16 @@ namespace AutomaticUSBBackup
                             if (Settings.current.lastSyncMachineName == System.Environment.MachineName)
                             {
                                 MoveToRecycleFromArchive(backupArchive, archiveF, recycleDir);
-                                FormMain m = (FormMain)_MainForm;
-                                Log B = new Log(_MainForm.ThreadsafeLog);
-                                m.Invoke(B, string.Format(Properties.Resources.AssumingUserDeleted, archiveF), false);
+                                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.AssumingUserDeleted, archiveF), false);
                             }
                             else
                             {
-                                FormMain m = _MainForm;
-                                ActiveFile B = new ActiveFile(_MainForm.ActiveFile);
-                                m.Invoke(B, localF);
+                                _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
                                 if (backupArchive.CopyFileOutOf(archiveF, localF, true))
                                 {
                                     count++;
                                 }
-                                FormMain m2 = _MainForm;
-                                Log B2 = new Log(_MainForm.ThreadsafeLog);
-                                m2.Invoke(B2, Properties.Resources.ThisIsANewComputer + localF, false);
+                                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.ThisIsANewComputer + localF, false);
 
                             }
                         }
@@ -787,16 +741,12 @@ namespace AutomaticUSBBackup
                         if (Settings.current.lastSyncMachineName == System.Environment.MachineName)
                         {
                             backupArchive.DeleteDirectory(actualArchiveD);
-                            FormMain m = (FormMain)_MainForm;
-                            Log B = new Log(_MainForm.ThreadsafeLog);
-                            m.Invoke(B, Properties.Resources.AssumingUserDeletedArchiveDir + actualArchiveD, false);
+                            _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.AssumingUserDeletedArchiveDir + actualArchiveD, false);
                         }
                         else
                         {
                             LongPathDirectory.CreateDirectory(localD);
-                            FormMain m = (FormMain)_MainForm;
-                            Log B = new Log(_MainForm.ThreadsafeLog);
-                            m.Invoke(B, Properties.Resources.AssumingUserCreatedThisDirectory + localD, false);
+                            _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.AssumingUserCreatedThisDirectory + localD, false);
                         }
                     }
                 }
@@ -810,9 +760,7 @@ namespace AutomaticUSBBackup
                     // The old zip is deleted and the whole temp folder is zipped again. Whatever
                     // changed in the folder during the run, including deletions, ends up in the
                     // new archive.
-                    FormMain m = _MainForm;
-                    UpdateProgressBar B = new UpdateProgressBar(_MainForm.UpdateProgressBar);
-                    m.Invoke(B, _progressBytes, _progressFiles, count, Properties.Resources.Compressing);
+                    _MainForm.Invoke(new UpdateProgressBar(_MainForm.UpdateProgressBar), _progressBytes, _progressFiles, count, Properties.Resources.Compressing);
 
                     FastZip MakeZipFile = new FastZip();
                     MakeZipFile.CreateEmptyDirectories = true;
@@ -845,33 +793,25 @@ namespace AutomaticUSBBackup
             {
                 // Each catch only records the error on the form. The ThreadDone call after the try
                 // then signals completion once.
-                FormMain m3 = _MainForm;
-                Log B3 = new Log(_MainForm.ThreadsafeLog);
-                m3.Invoke(B3, ex3.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex3.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex3.Message + string.Format(Properties.Resources.PleaseRemoveFiles, Properties.Resources.Sync);
             }
             catch (PathTooLongException ex2)
             {
-                FormMain m2 = _MainForm;
-                Log B2 = new Log(_MainForm.ThreadsafeLog);
-                m2.Invoke(B2, ex2.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex2.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex2.Message + string.Format(Properties.Resources.PleaseModifyFileName, Properties.Resources.Sync);
             }
             catch (WarningException ex1)
             {
-                FormMain m1 = _MainForm;
-                Log B1 = new Log(_MainForm.ThreadsafeLog);
-                m1.Invoke(B1, ex1.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex1.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex1.Message;
             }
             catch (Exception ex)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, ex.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex.ToString(), true);
                 _MainForm.hasError = ErrorType.Error;
                 _MainForm.errorMessage = ex.Message;
             }
@@ -993,9 +933,7 @@ namespace AutomaticUSBBackup
                         {
                             //possibly to the recycle bin
                             MoveToRecycleFromArchive(backupArchive, archiveF, recycleDir);
-                            FormMain m = _MainForm;
-                            Log B = new Log(_MainForm.ThreadsafeLog);
-                            m.Invoke(B, string.Format(Properties.Resources.DeletingArchiveFileBecause, archiveF), false);
+                            _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.DeletingArchiveFileBecause, archiveF), false);
                         }
                     }
 
@@ -1019,9 +957,7 @@ namespace AutomaticUSBBackup
                                {
                                    FileUtils.SetDirectoryAllFileAttribute(actualArchiveD, FileAttributes.Normal);
                                    LongPathDirectory.Delete(actualArchiveD, true);
-                                   FormMain m = _MainForm;
-                                    Log B = new Log(_MainForm.ThreadsafeLog);
-                                    m.Invoke(B, string.Format(Properties.Resources.DeletingArchiveDIRBecause, actualArchiveD), false);
+                                   _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.DeletingArchiveDIRBecause, actualArchiveD), false);
                                }
                             }
                     }
@@ -1071,9 +1007,7 @@ namespace AutomaticUSBBackup
                         string archiveF = formArchiveFile(ArchivePath, workgroup, localF);
                         if (FileUtils.IsValidPath(archiveF) == true)
                         {
-                            FormMain pm = (FormMain)_MainForm;
-                            UpdateProgressBar P = new UpdateProgressBar(_MainForm.UpdateProgressBar);
-                            pm.Invoke(P, _progressBytes, _progressFiles, count, localF);
+                            _MainForm.Invoke(new UpdateProgressBar(_MainForm.UpdateProgressBar), _progressBytes, _progressFiles, count, localF);
 
                             if (backupArchive.FileExists(archiveF))
                             {
@@ -1082,17 +1016,13 @@ namespace AutomaticUSBBackup
                                 if (Settings.current.backupType == BackupType.Complete)
                                 {
                                     _MainForm.Invoke(new CopyAction(_MainForm.CopyAction));
-                                    FormMain m = _MainForm;
-                                    ActiveFile B = new ActiveFile(_MainForm.ActiveFile);
-                                    m.Invoke(B, localF);
+                                    _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
                                     MoveToRecycleFromArchive(backupArchive, archiveF, recycleDir);
                                     if (backupArchive.CopyFileInto(localF, archiveF, true))
                                     {
                                         count++;
                                     }
-                                    FormMain m2 = _MainForm;
-                                    Log B2 = new Log(_MainForm.ThreadsafeLog);
-                                    m2.Invoke(B2, String.Format(Properties.Resources.CopyLocalFileRecyclingArchiveFile, localF), false);
+                                    _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), String.Format(Properties.Resources.CopyLocalFileRecyclingArchiveFile, localF), false);
                                 }
                                 else if (Settings.current.backupType == default(BackupType) || Settings.current.backupType == BackupType.Mirror) //identify newer or identical files (real copy)
                                 {
@@ -1107,9 +1037,7 @@ namespace AutomaticUSBBackup
                                     if (differentModifiedTimes.TotalSeconds > 2)
                                     {
                                         _MainForm.Invoke(new CopyAction(_MainForm.CopyAction));
-                                        FormMain m = _MainForm;
-                                        ActiveFile B = new ActiveFile(_MainForm.ActiveFile);
-                                        m.Invoke(B, localF);
+                                        _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
 
                                         MoveToRecycleFromArchive(backupArchive, archiveF, recycleDir);
                                         
@@ -1117,16 +1045,12 @@ namespace AutomaticUSBBackup
                                         {
                                             count++;
                                         }
-                                        FormMain m2 = _MainForm;
-                                        Log B2 = new Log(_MainForm.ThreadsafeLog);
-                                        m2.Invoke(B2, String.Format(Properties.Resources.CopyLocalFileRecyclingOlderArchiveFile, localF), false);
+                                        _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), String.Format(Properties.Resources.CopyLocalFileRecyclingOlderArchiveFile, localF), false);
 
                                     }
                                     else
                                     {
-                                        FormMain m = _MainForm;
-                                        Log B = new Log(_MainForm.ThreadsafeLog);
-                                        m.Invoke(B, String.Format(Properties.Resources.SkippingBecauseIdenticalTimes, localF), false);
+                                        _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), String.Format(Properties.Resources.SkippingBecauseIdenticalTimes, localF), false);
 
                                     }
                                 }
@@ -1134,17 +1058,13 @@ namespace AutomaticUSBBackup
                             else //doesn't exist already
                             {
                                 _MainForm.Invoke(new CopyAction(_MainForm.CopyAction));
-                                FormMain m = _MainForm;
-                                ActiveFile B = new ActiveFile(_MainForm.ActiveFile);
-                                m.Invoke(B, localF);
+                                _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
 
                                 if (backupArchive.CopyFileInto(localF, archiveF, true))
                                 {
                                     count++;
                                 }
-                                FormMain m2 = _MainForm;
-                                Log B2 = new Log(_MainForm.ThreadsafeLog);
-                                m2.Invoke(B2, String.Format(Properties.Resources.CopyLocalFileLookLikeNewFile, localF), false);
+                                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), String.Format(Properties.Resources.CopyLocalFileLookLikeNewFile, localF), false);
                             }
                             if (_shouldStop == true)
                             {
@@ -1170,15 +1090,11 @@ namespace AutomaticUSBBackup
                     foreach (string archiveF in backupArchive.GetFiles("", System.IO.SearchOption.AllDirectories))
                     {
                         string localF = formLocalFile(ArchivePath, archiveF);
-                        FormMain m = _MainForm;
-                        Log B = new Log(_MainForm.ThreadsafeLog);
-                        m.Invoke(B, string.Format(Properties.Resources.PruningArchiveComparing, localF, archiveF), false);
+                        _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.PruningArchiveComparing, localF, archiveF), false);
                         if (!LongPathFile.Exists(localF))
                         {
                             MoveToRecycleFromArchive(backupArchive, archiveF, recycleDir);
-                            FormMain m2 = _MainForm;
-                            Log B2 = new Log(_MainForm.ThreadsafeLog);
-                            m2.Invoke(B2, string.Format(Properties.Resources.NoLocalCopySoRecyclingThisFile, localF), false);
+                            _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.NoLocalCopySoRecyclingThisFile, localF), false);
                         }
                         if (_shouldStop == true)
                         {
@@ -1204,9 +1120,7 @@ namespace AutomaticUSBBackup
 
                                 }
                                 
-                                FormMain m = _MainForm;
-                                Log B = new Log(_MainForm.ThreadsafeLog);
-                                m.Invoke(B, string.Format(Properties.Resources.ArchiveDirectoryNotOnLocal, actualArchiveD), false);
+                                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.ArchiveDirectoryNotOnLocal, actualArchiveD), false);
                                 
                             }
                         }
@@ -1216,9 +1130,7 @@ namespace AutomaticUSBBackup
                 //recompress directory
                 if (doZip == true)
                 {
-                    FormMain m = (FormMain)_MainForm;
-                    UpdateProgressBar B = new UpdateProgressBar(_MainForm.UpdateProgressBar);
-                    m.Invoke(B, _progressBytes, _progressFiles, count, Properties.Resources.Compressing);
+                    _MainForm.Invoke(new UpdateProgressBar(_MainForm.UpdateProgressBar), _progressBytes, _progressFiles, count, Properties.Resources.Compressing);
 
                     FastZip MakeZipFile = new FastZip();
                     MakeZipFile.CreateEmptyDirectories = true;
@@ -1242,33 +1154,25 @@ namespace AutomaticUSBBackup
             }
             catch (DirectoryNotFoundException ex3)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, ex3.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex3.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex3.Message + string.Format(Properties.Resources.PleaseRemoveFiles, Properties.Resources.Backup);
             }
             catch (PathTooLongException ex2)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, ex2.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex2.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex2.Message + string.Format(Properties.Resources.PleaseModifyFileName, Properties.Resources.Backup);
             }
             catch (WarningException ex1)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, ex1.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex1.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex1.Message;
             }
             catch (Exception ex)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, ex.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex.ToString(), true);
                 _MainForm.hasError = ErrorType.Error;
                 _MainForm.errorMessage = ex.Message;
             }
@@ -1320,9 +1224,7 @@ namespace AutomaticUSBBackup
                     }
 
                     LongPathDirectory.CreateDirectory(tempPath);
-                    FormMain m = _MainForm;
-                    UpdateProgressBar B = new UpdateProgressBar(_MainForm.UpdateProgressBar);
-                    m.Invoke(B, 0, 0, 0, Properties.Resources.Decompressing);
+                    _MainForm.Invoke(new UpdateProgressBar(_MainForm.UpdateProgressBar), 0, 0, 0, Properties.Resources.Decompressing);
                     //Extract zip to temp directory
 
                     if (LongPathFile.Exists(ArchivePath + "archive.zip") == true)
@@ -1365,9 +1267,7 @@ namespace AutomaticUSBBackup
                     {
                         LongPathDirectory.CreateDirectory(localD);
 
-                        FormMain m = _MainForm;
-                        Log B = new Log(_MainForm.ThreadsafeLog);
-                        m.Invoke(B, string.Format(Properties.Resources.CreatedLocalDirectorySinceItNotExist, localD), false);
+                        _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.CreatedLocalDirectorySinceItNotExist, localD), false);
                     }
 
                     // Nothing has been recycled yet at this point, so stopping here skips the
@@ -1386,9 +1286,7 @@ namespace AutomaticUSBBackup
 
                     if (FileUtils.IsValidPath(localF))
                     {
-                        FormMain m = _MainForm;
-                        UpdateProgressBar B = new UpdateProgressBar(_MainForm.UpdateProgressBar);
-                        m.Invoke(B, _progressBytes, _progressFiles, count, archiveF);
+                        _MainForm.Invoke(new UpdateProgressBar(_MainForm.UpdateProgressBar), _progressBytes, _progressFiles, count, archiveF);
 
                         if (LongPathFile.Exists(localF))
                         {
@@ -1398,9 +1296,7 @@ namespace AutomaticUSBBackup
                         }
                         else
                         {
-                            FormMain B2 = _MainForm;
-                            Log L = new Log(_MainForm.ThreadsafeLog);
-                            B2.Invoke(L, string.Format(Properties.Resources.CopiedFileFromArchive, localF), false);
+                            _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.CopiedFileFromArchive, localF), false);
                         }
                         // Overwrite false: if the local file could not be deleted above, this copy
                         // does not replace it.
@@ -1425,9 +1321,7 @@ namespace AutomaticUSBBackup
                 // is set back.
                 if (wasZipped == true)
                 {
-                    FormMain m = _MainForm;
-                    UpdateProgressBar B = new UpdateProgressBar(_MainForm.UpdateProgressBar);
-                    m.Invoke(B, _progressBytes, _progressFiles, count, "Cleaning Up...");
+                    _MainForm.Invoke(new UpdateProgressBar(_MainForm.UpdateProgressBar), _progressBytes, _progressFiles, count, "Cleaning Up...");
 
 
 
@@ -1444,33 +1338,25 @@ namespace AutomaticUSBBackup
             }
             catch (DirectoryNotFoundException ex3)
             {
-                FormMain m3 = _MainForm;
-                Log B3 = new Log(_MainForm.ThreadsafeLog);
-                m3.Invoke(B3, ex3.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex3.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex3.Message + string.Format(Properties.Resources.PleaseRemoveFiles, Properties.Resources.Restore);
             }
             catch (PathTooLongException ex2)
             {
-                FormMain m2 = _MainForm;
-                Log B2 = new Log(_MainForm.ThreadsafeLog);
-                m2.Invoke(B2, ex2.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex2.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex2.Message + string.Format(Properties.Resources.PleaseModifyFileName, Properties.Resources.Restore);
             }
             catch (WarningException ex1)
             {
-                FormMain m1 = _MainForm;
-                Log B1 = new Log(_MainForm.ThreadsafeLog);
-                m1.Invoke(B1, ex1.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex1.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex1.Message;
             }
             catch (Exception ex)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, ex.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex.ToString(), true);
                 _MainForm.hasError = ErrorType.Error;
                 _MainForm.errorMessage = ex.Message;
             }
@@ -1545,9 +1431,7 @@ namespace AutomaticUSBBackup
                         {
                             LongPathDirectory.CreateDirectory(localD);
 
-                            FormMain m = _MainForm;
-                            Log B = new Log(_MainForm.ThreadsafeLog);
-                            m.Invoke(B, string.Format(Properties.Resources.CreatedALocalDirectory, localD), false);
+                            _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.CreatedALocalDirectory, localD), false);
                         }
                     }
 
@@ -1556,21 +1440,15 @@ namespace AutomaticUSBBackup
                         string localF = formLocalFile(archiveLocation, archiveF);
                         if (FileUtils.IsValidPath(localF) == true)
                         {
-                            FormMain m = _MainForm;
-                            UpdateProgressBar B = new UpdateProgressBar(_MainForm.UpdateProgressBar);
-                            m.Invoke(B, _progressBytes, _progressFiles, count, localF);
+                            _MainForm.Invoke(new UpdateProgressBar(_MainForm.UpdateProgressBar), _progressBytes, _progressFiles, count, localF);
                             if (LongPathFile.Exists(localF))
                             {
                                 MoveToRecycle(localF, recycleDir, workgroup);
-                                FormMain m2 = _MainForm;
-                                Log B2 = new Log(_MainForm.ThreadsafeLog);
-                                m2.Invoke(B2, string.Format(Properties.Resources.CopiedFileFromArchiveRecycledLocal, localF), false);
+                                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.CopiedFileFromArchiveRecycledLocal, localF), false);
                             }
                             else
                             {
-                                FormMain m2 = _MainForm;
-                                Log B2 = new Log(_MainForm.ThreadsafeLog);
-                                m2.Invoke(B2, string.Format(Properties.Resources.CopiedFileFromArchive, localF), false);
+                                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.CopiedFileFromArchive, localF), false);
                             }
 
                             // Overwrite is true here, so the copy still goes ahead if recycling
@@ -1596,33 +1474,25 @@ namespace AutomaticUSBBackup
             }
             catch (DirectoryNotFoundException ex3)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, ex3.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex3.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex3.Message + string.Format(Properties.Resources.PleaseRemoveFiles, Properties.Resources.Restore);
             }
             catch (PathTooLongException ex2)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, ex2.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex2.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex2.Message + string.Format(Properties.Resources.PleaseModifyFileName, Properties.Resources.Restore);
             }
             catch (WarningException ex1)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, ex1.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex1.ToString(), true);
                 _MainForm.hasError = ErrorType.Warning;
                 _MainForm.errorMessage = ex1.Message;
             }
             catch (Exception ex)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, ex.ToString(), true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), ex.ToString(), true);
                 _MainForm.hasError = ErrorType.Error;
                 _MainForm.errorMessage = ex.Message;
             }
@@ -1692,9 +1562,7 @@ namespace AutomaticUSBBackup
                         throw new WarningException(string.Format(Properties.Resources.CanntDelteFile, oldestDir), ex);
                     }
 
-                    FormMain m = _MainForm;
-                    Log B = new Log(_MainForm.ThreadsafeLog);
-                    m.Invoke(B, string.Format(Properties.Resources.TrimmingRecycleDirectory, oldestDir), false);
+                    _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.TrimmingRecycleDirectory, oldestDir), false);
                 }
             }
         }
@@ -1745,9 +1613,7 @@ namespace AutomaticUSBBackup
             int targetLen = destRecycleDir.Length + splitSource[n].Length;
             if (targetLen > 32000)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, string.Format(Properties.Resources.PathTooLongInRecycle, destRecycleDir), false);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.PathTooLongInRecycle, destRecycleDir), false);
                 // Caps the full recycle path at 32,000 characters. With a 20-character file name
                 // the directory is cut to 31,979 characters; a backslash may be added, then the
                 // name, for at most 32,000. The cut can fall inside a folder name.
@@ -1786,9 +1652,7 @@ namespace AutomaticUSBBackup
             }
             catch (Exception e)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, Properties.Resources.ErrorMovingToDeletedFilesDirectory + e.Message, true);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.ErrorMovingToDeletedFilesDirectory + e.Message, true);
             }
             _MainForm.Invoke(new SetSafetyPrecaution(_MainForm.SetSafetyPrecaution), string.Empty);
             _MainForm.Invoke(new SetStatusAdvancedLabel(_MainForm.SetStatusAdvancedLabel), oldStatus);
@@ -1855,9 +1719,7 @@ namespace AutomaticUSBBackup
             }
             catch (Exception e)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, Properties.Resources.ErrorMovingToDeletedFilesDirectory + e.Message, false);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.ErrorMovingToDeletedFilesDirectory + e.Message, false);
             }
             if (Settings.current.disableDeletedFileProtection == false)
             {
@@ -1900,16 +1762,12 @@ namespace AutomaticUSBBackup
             bool result = false;
             if (source.Length > 32000)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, string.Format(Properties.Resources.FileNameOrPathTooLongForWindows, source), false);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.FileNameOrPathTooLongForWindows, source), false);
                 return result;
             }
             if (destination.Length > 32000)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, string.Format(Properties.Resources.FileNameOrPathTooLongForWindows, destination), false);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.FileNameOrPathTooLongForWindows, destination), false);
                 return result;
             }
             try
@@ -1917,23 +1775,15 @@ namespace AutomaticUSBBackup
                 LongPathFile.Copy(source, destination, overwrite);
                 if (Settings.current.logEverything == true)
                 {
-                    FormMain m5 = _MainForm;
-                    Log B5 = new Log(_MainForm.ThreadsafeLog);
-                    m5.Invoke(B5, string.Format(Properties.Resources.CopySrc, source), false);
-                    FormMain m6 = _MainForm;
-                    Log B6 = new Log(_MainForm.ThreadsafeLog);
-                    m6.Invoke(B6, string.Format(Properties.Resources.CopyDst, destination), false);
+                    _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.CopySrc, source), false);
+                    _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.CopyDst, destination), false);
                 }
                 result = true;
             }
             catch (Exception e)
             {
-                FormMain m = _MainForm;
-                Log B = new Log(_MainForm.ThreadsafeLog);
-                m.Invoke(B, e.Message, false);
-                FormMain m2 = _MainForm;
-                Log B2 = new Log(_MainForm.ThreadsafeLog);
-                m2.Invoke(B2, "   " + source + " " + e.GetType(), false);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), e.Message, false);
+                _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), "   " + source + " " + e.GetType(), false);
 
             }
             return result;
