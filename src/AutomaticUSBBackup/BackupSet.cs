@@ -81,7 +81,6 @@ namespace AutomaticUSBBackup
             this._selectedItemsToRestore = new List<string>();
             this._backupInfoEstimates = new BackupInfo();
             this._formToUpdate = wizardForm;
-            this._backupInfoEstimates = new BackupInfo();
             InitializeBackgoundWorker();
         }
 
@@ -309,7 +308,7 @@ namespace AutomaticUSBBackup
             get
             {
                 // Integer division truncates: 1,572,864 bytes (1.5 MiB) reports 1.
-                return (long)(_backupInfoEstimates.TotalSizeBytes / (1048576)); //1024*1024
+                return _backupInfoEstimates.TotalSizeMegaBytes;
             }
         }
 
@@ -1950,7 +1949,7 @@ namespace AutomaticUSBBackup
                 // For a UNC path such as "\\server\share\", localD[0] is a backslash and
                 // Substring(2) is "server\share\". The archive path becomes workgroup +
                 // "\server\share\", which formLocalDir strips back off.
-                archiveD = archivePath + workgroup + localD[0] + localD.Substring(2); ;
+                archiveD = archivePath + workgroup + localD[0] + localD.Substring(2);
             }
             else
             {
@@ -2042,8 +2041,8 @@ namespace AutomaticUSBBackup
 
             // Existence is tested on the file-system form of the path. Files are stored without a
             // trailing slash and directories as given.
-            string __S = FileUtils.ConvertNetworkItemToFileSystem(S);
-            if (LongPathFile.Exists(__S))
+            string fileSystemPath = FileUtils.ConvertNetworkItemToFileSystem(S);
+            if (LongPathFile.Exists(fileSystemPath))
             {
                 //If it's a file, remove slashes after the name
                 S = FileUtils.StripLastSlash(S);
