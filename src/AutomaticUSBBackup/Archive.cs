@@ -267,8 +267,7 @@ namespace AutomaticUSBBackup
         {
             if (path.Length >= _path.Length)
             {
-                string subString = path.Substring(_path.Length);
-                return subString;
+                return path.Substring(_path.Length);
             }
             else
             {
