@@ -63,8 +63,6 @@ namespace ZipEncrypt
 
 
 
-            List<string> Files = new List<string>();
-
             using (ZipFileEnhanced Zip = new ZipFileEnhanced(_fileName, _password))
             {
                 return Zip.GetFiles(directory, option);
@@ -137,9 +135,9 @@ namespace ZipEncrypt
             using (ZipFileEnhanced ZipHandle = new ZipFileEnhanced(_fileName, _password))
             {
 
-                List<string> Srtings = ZipHandle.GetDirectories("", System.IO.SearchOption.AllDirectories);
+                List<string> directories = ZipHandle.GetDirectories("", System.IO.SearchOption.AllDirectories);
 
-                foreach (string dir in Srtings)
+                foreach (string dir in directories)
                 {
                     if (ConvertBackSlashesToForwardSlashes(dir).StartsWith(directoryName))
                     {
@@ -328,22 +326,15 @@ namespace ZipEncrypt
         {
             file = ConvertBackSlashesToForwardSlashes(file);
 
-            long Offset, Length;
-
             using (ZipFileEnhanced ZipHandle = new ZipFileEnhanced(_fileName, _password))
             {
-                int offset1 = ZipHandle.FindEntry(file, false);
+                int offset = ZipHandle.FindEntry(file, false);
 
-                if (offset1 == -1)
+                if (offset == -1)
                     throw new Exception("Trying to remove a file that doesn't exist in archive!");
 
                 if ((File.Exists(destination)) && (!overwrite))
                     throw new Exception("Destination file already exists, and not set to overwrite.");
-
-                ZipEntry entry = ZipHandle[offset1];
-
-                Offset = entry.Offset;
-                Length = entry.Size;
             }
 
             using (ZipInputStream stream = new ZipInputStream(File.OpenRead(_fileName)))
