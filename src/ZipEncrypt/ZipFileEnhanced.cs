@@ -264,24 +264,24 @@ namespace ZipEncrypt
     /// </summary>
     internal class ZipNameTransform : INameTransform
     {
-        private string _directoryToRestoreInZip;
+        private string _directoryToStoreInZip;
 
         /// <summary>
         /// The directory is joined without a separator, so it must be empty or end in one.
         /// </summary>
         public ZipNameTransform(string directoryToStoreInZip)
         {
-            _directoryToRestoreInZip = directoryToStoreInZip;
+            _directoryToStoreInZip = directoryToStoreInZip;
         }
 
         public string TransformFile(string name)
         {
-            return (_directoryToRestoreInZip + Path.GetFileName(name)).Replace("\\", "/");
+            return (_directoryToStoreInZip + Path.GetFileName(name)).Replace("\\", "/");
         }
 
         public string TransformDirectory(string name)
         {
-           return _directoryToRestoreInZip + name;
+           return _directoryToStoreInZip + name;
         }
     }
 }
