@@ -546,7 +546,7 @@ namespace AutomaticUSBBackup
                                 if (!Settings.current.SyncFileTimeWarning)
                                 {
                                     //if the times are not identical
-                                    if (differentModifiedTimes.TotalSeconds > 2)
+                                    if (differentModifiedTimes.TotalSeconds > Settings._TIME_TWO_ITEMS_CONSIDERED_IDENTICAL_SO_SKIP_COPY_SEC)
                                     {
                                         _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
                                         // The old archive copy goes to the recycle folder before
@@ -567,7 +567,7 @@ namespace AutomaticUSBBackup
                                     // seconds but at most 20 minutes needs the user's OK. One
                                     // newer by more than 20 minutes replaces the archive copy
                                     // without asking. Cancel leaves both copies as they are.
-                                    if ((differentModifiedTimes.TotalMinutes <= 20) && (differentModifiedTimes.TotalSeconds > 2))
+                                    if ((differentModifiedTimes.TotalMinutes <= Settings._TIME_TWO_ITEMS_CONSIDERED_DIFFERENT_IN_SYNC_MIN) && (differentModifiedTimes.TotalSeconds > Settings._TIME_TWO_ITEMS_CONSIDERED_IDENTICAL_SO_SKIP_COPY_SEC))
                                     {
                                         DateTime dateFile = LongPathFile.GetLastWriteTime(localF);
                                         long lengthFile = LongPathFile.GetFileLength(localF);
@@ -589,7 +589,7 @@ namespace AutomaticUSBBackup
                                         }
                                     }
                                     else
-                                    if (differentModifiedTimes.TotalMinutes > 20)
+                                    if (differentModifiedTimes.TotalMinutes > Settings._TIME_TWO_ITEMS_CONSIDERED_DIFFERENT_IN_SYNC_MIN)
                                     {
                                         MoveToRecycleFromArchive(backupArchive, archiveF, recycleDir);
                                         _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
@@ -646,7 +646,7 @@ namespace AutomaticUSBBackup
                             TimeSpan differentModifiedTimes = dateArchive.Subtract(LongPathFile.GetLastWriteTime(localF));
                             if (!Settings.current.SyncFileTimeWarning)
                             {
-                                if (differentModifiedTimes.TotalSeconds > 2)
+                                if (differentModifiedTimes.TotalSeconds > Settings._TIME_TWO_ITEMS_CONSIDERED_IDENTICAL_SO_SKIP_COPY_SEC)
                                 {
                                     //compare modified dates and replace with the newer file
                                     _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
@@ -660,7 +660,7 @@ namespace AutomaticUSBBackup
 
 
                                 }
-                            } else if ((differentModifiedTimes.TotalMinutes <= 20) && (differentModifiedTimes.TotalSeconds > 2))
+                            } else if ((differentModifiedTimes.TotalMinutes <= Settings._TIME_TWO_ITEMS_CONSIDERED_DIFFERENT_IN_SYNC_MIN) && (differentModifiedTimes.TotalSeconds > Settings._TIME_TWO_ITEMS_CONSIDERED_IDENTICAL_SO_SKIP_COPY_SEC))
                             {
                                 DateTime dateFile = LongPathFile.GetLastWriteTime(localF);
                                 long lengthFile = LongPathFile.GetFileLength(localF);
@@ -681,7 +681,7 @@ namespace AutomaticUSBBackup
                                         _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), Properties.Resources.CopiedANewerArchiveFile + localF, false);
                                         break;
                                 }
-                            } else if (differentModifiedTimes.TotalMinutes > 20)
+                            } else if (differentModifiedTimes.TotalMinutes > Settings._TIME_TWO_ITEMS_CONSIDERED_DIFFERENT_IN_SYNC_MIN)
                             {
                                 _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
                                 MoveToRecycle(localF, recycleDir, workgroup);
@@ -1033,7 +1033,7 @@ namespace AutomaticUSBBackup
 
                                     // Same 2-second tolerance as Sync. An archive copy that is
                                     // newer or equal is kept and the file is logged as skipped.
-                                    if (differentModifiedTimes.TotalSeconds > 2)
+                                    if (differentModifiedTimes.TotalSeconds > Settings._TIME_TWO_ITEMS_CONSIDERED_IDENTICAL_SO_SKIP_COPY_SEC)
                                     {
                                         _MainForm.Invoke(new CopyAction(_MainForm.CopyAction));
                                         _MainForm.Invoke(new ActiveFile(_MainForm.ActiveFile), localF);
@@ -1610,7 +1610,7 @@ namespace AutomaticUSBBackup
             }
             // After either loop, n indexes the last segment, which is the file name.
             int targetLen = destRecycleDir.Length + splitSource[n].Length;
-            if (targetLen > 32000)
+            if (targetLen > Settings._MAX_PATH_CHARS)
             {
                 _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.PathTooLongInRecycle, destRecycleDir), false);
                 // Caps the full recycle path at 32,000 characters. With a 20-character file name
@@ -1683,7 +1683,7 @@ namespace AutomaticUSBBackup
                 destRecycleDir += splitSource[n] + "\\";
             }
             int targetLen = destRecycleDir.Length + splitSource[n].Length;
-            if (targetLen > 32000)
+            if (targetLen > Settings._MAX_PATH_CHARS)
             {
                 destRecycleDir = destRecycleDir.Substring(0, 31999 - splitSource[n].Length);
             }
@@ -1759,12 +1759,12 @@ namespace AutomaticUSBBackup
         {
 
             bool result = false;
-            if (source.Length > 32000)
+            if (source.Length > Settings._MAX_PATH_CHARS)
             {
                 _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.FileNameOrPathTooLongForWindows, source), false);
                 return result;
             }
-            if (destination.Length > 32000)
+            if (destination.Length > Settings._MAX_PATH_CHARS)
             {
                 _MainForm.Invoke(new Log(_MainForm.ThreadsafeLog), string.Format(Properties.Resources.FileNameOrPathTooLongForWindows, destination), false);
                 return result;
